@@ -33,10 +33,7 @@ namespace AM
             using (Bitmap Picture=new Bitmap(Width, Height))
             {
                 using (Graphics Painter=Graphics.FromImage(Picture))
-                {
                     Painter.Clear(Color.SteelBlue);
-                    Painter.FillRectangle(Brushes.Orange, 0, 0, Width/2, Height/2);
-                }
                 Picture.Save(PathOf(Name), Format);
             }
         }
