@@ -211,11 +211,12 @@ namespace AM
                 // afterwards.
                 ImageFormat ImageType=SrcImage.RawFormat;
                 // Image.FromFile keeps the file locked until the image is disposed. The source
-                // must be released before File.Create so that saving over SourceFile succeeds.
+                // must be released before the file is written so that saving over SourceFile succeeds.
                 SrcImage.Dispose();
-                System.IO.FileStream Out=System.IO.File.Create(DestFilename);
+                // The image is encoded in memory first, so a failing encoder leaves the file untouched.
+                System.IO.MemoryStream Out=new System.IO.MemoryStream();
                 DestImage.Save(Out, ImageType);
-                Out.Flush();
+                System.IO.File.WriteAllBytes(DestFilename, Out.ToArray());
                 Out.Close();
                 DestImage.Dispose();
             }
